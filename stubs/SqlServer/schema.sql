@@ -1,0 +1,3 @@
+-- The sample database of the SQL Server stand-in, built afresh on each start.
+CREATE TABLE tbl_customers (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, email TEXT, city TEXT);
+CREATE TABLE tbl_secrets (id INTEGER PRIMARY KEY AUTOINCREMENT, secret TEXT);
