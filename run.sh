@@ -3,7 +3,7 @@
 # "bash run.sh" keeps them up until it is stopped; "bash run.sh test" runs the tests against them, then stops them.
 set -e
 cd "$(dirname "$0")"
-export MSBUILDDISABLENODEREUSE=1 UseSharedCompilation=false DOTNET_CLI_USE_MSBUILD_SERVER=0 DOTNET_CLI_TELEMETRY_OPTOUT=1
+export MSBUILDDISABLENODEREUSE=1 UseSharedCompilation=false DOTNET_CLI_USE_MSBUILD_SERVER=0
 dotnet build src -v q -nologo
 dotnet build stubs/SqlServer -v q -nologo
 
