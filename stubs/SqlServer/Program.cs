@@ -104,7 +104,6 @@ namespace SqlServerStandIn
 						Send(stream, ((MemoryStream)reply.BaseStream).ToArray());
 					}
 				}
-				catch (EndOfStreamException) { }
 				catch (IOException) { }
 			}
 		}
