@@ -16,6 +16,7 @@ namespace Garvoro
 	public static class AutoAPI
 	{
 		private static string connectionString;
+		[ThreadStatic]
 		private static HttpContext context = HttpContext.Current;
 
 		/// <summary>
@@ -110,7 +111,7 @@ namespace Garvoro
 
 				if (query[0].ToLower() == "api" && context.Request.HttpMethod == "GET")
 				{
-					var end = ProtectEndPoints.Find(x => x.ToLower() == query[1].ToLower());
+					var end = ProtectEndPoints.Find(x => Alias(x).ToLower() == Alias(query[1]).ToLower());
 
 					if (end != null)
 					{
@@ -186,7 +187,7 @@ namespace Garvoro
 
 				if (query[0].ToLower() == "api" && context.Request.HttpMethod == "POST")
 				{
-					var end = ProtectEndPoints.Find(x => x.ToLower() == query[1].ToLower());
+					var end = ProtectEndPoints.Find(x => Alias(x).ToLower() == Alias(query[1]).ToLower());
 
 					if (end != null)
 					{
@@ -262,7 +263,7 @@ namespace Garvoro
 
 				if (query[0].ToLower() == "api" && context.Request.HttpMethod == "PUT")
 				{
-					var end = ProtectEndPoints.Find(x => x.ToLower() == query[1].ToLower());
+					var end = ProtectEndPoints.Find(x => Alias(x).ToLower() == Alias(query[1]).ToLower());
 
 					if (end != null)
 					{
@@ -324,7 +325,7 @@ namespace Garvoro
 
 				if (query[0].ToLower() == "api" && context.Request.HttpMethod == "DELETE")
 				{
-					var end = ProtectEndPoints.Find(x => x.ToLower() == query[1].ToLower());
+					var end = ProtectEndPoints.Find(x => Alias(x).ToLower() == Alias(query[1]).ToLower());
 
 					if (end != null)
 					{
@@ -379,12 +380,12 @@ namespace Garvoro
 
 			using (SqlConnection conn = new SqlConnection(connectionString))
 			{
-				string cmdText = "SELECT " + columnNames + " FROM " + tableName;
+				string cmdText = "SELECT " + QuoteNames(columnNames) + " FROM " + Quote(tableName);
 
 				if (values.ToString() != "" && Convert.ToInt64(values) != 0)
 				{
 					string primaryKey = conn.FindPrimaryKey(tableName);
-					cmdText = "SELECT " + columnNames + " FROM " + tableName + " WHERE " + primaryKey + "=@PK";
+					cmdText = "SELECT " + QuoteNames(columnNames) + " FROM " + Quote(tableName) + " WHERE " + primaryKey + "=@PK";
 				}
 
 				using (SqlCommand command = new SqlCommand())
@@ -411,7 +412,7 @@ namespace Garvoro
 		// Perform the POST operation
 		private static string Post(string tableName, object values = null, string columnNames = "*")
 		{
-			string form = context.Request.Form.ToString();
+			string form = string.Join("&", context.Request.Form.AllKeys.Select(key => HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(context.Request.Form[key])));
 
 			string bodyText;
 			using (StreamReader reader = new StreamReader(context.Request.InputStream))
@@ -448,21 +449,21 @@ namespace Garvoro
 					{
 						if (fields == "")
 						{
-							fields = param.Key;
+							fields = Quote(param.Key);
 							paramString = "@" + param.Key;
 						}
 						else
 						{
-							fields = fields + "," + param.Key;
+							fields = fields + "," + Quote(param.Key);
 							paramString = paramString + ",@" + param.Key;
 						}
 					}
 
-					cmdText = "INSERT INTO " + tableName + " (" + fields + ") VALUES (" + paramString + ")";
+					cmdText = "INSERT INTO " + Quote(tableName) + " (" + fields + ") VALUES (" + paramString + ")";
 				}
 				else
 				{
-					cmdText = "INSERT INTO " + tableName + " (" + columnNames + ") VALUES (" + GetParameters(columnNames) + ")";
+					cmdText = "INSERT INTO " + Quote(tableName) + " (" + QuoteNames(columnNames) + ") VALUES (" + GetParameters(columnNames) + ")";
 				}
 
 				using (SqlCommand command = new SqlCommand())
@@ -492,7 +493,7 @@ namespace Garvoro
 						command.CommandText = "SELECT @@IDENTITY";
 						object lastId = command.ExecuteScalar();
 
-						command.CommandText = "SELECT TOP 1 * FROM " + tableName + " WHERE " + primaryKey + "=@PK";
+						command.CommandText = "SELECT TOP 1 * FROM " + Quote(tableName) + " WHERE " + primaryKey + "=@PK";
 						command.Parameters.AddWithValue("PK", lastId);
 
 						SqlDataReader reader = command.ExecuteReader();
@@ -508,7 +509,7 @@ namespace Garvoro
 		// Perform the PUT operation
 		private static string Put(string tableName, object value)
 		{
-			string form = context.Request.Form.ToString();
+			string form = string.Join("&", context.Request.Form.AllKeys.Select(key => HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(context.Request.Form[key])));
 
 			string bodyText;
 			using (StreamReader reader = new StreamReader(context.Request.InputStream))
@@ -542,16 +543,16 @@ namespace Garvoro
 					{
 						if (updateString == "")
 						{
-							updateString = param.Key + "=@" + param.Key;
+							updateString = Quote(param.Key) + "=@" + param.Key;
 						}
 						else
 						{
-							updateString = updateString + "," + param.Key + "=@" + param.Key;
+							updateString = updateString + "," + Quote(param.Key) + "=@" + param.Key;
 						}
 					}
 				}
 
-				string cmdText = "UPDATE " + tableName + " SET " + updateString + " WHERE " + primaryKey + "=@PrimaryKey";
+				string cmdText = "UPDATE " + Quote(tableName) + " SET " + updateString + " WHERE " + primaryKey + "=@PrimaryKey";
 
 				using (SqlCommand command = new SqlCommand())
 				{
@@ -568,7 +569,7 @@ namespace Garvoro
 					conn.Open();
 					if (command.ExecuteNonQuery() > 0)
 					{
-						command.CommandText = "SELECT TOP 1 * FROM " + tableName + " WHERE " + primaryKey + "=@PrimaryKey";
+						command.CommandText = "SELECT TOP 1 * FROM " + Quote(tableName) + " WHERE " + primaryKey + "=@PrimaryKey";
 
 						SqlDataReader reader = command.ExecuteReader();
 						rows = Serialize(reader).ToList();
@@ -591,7 +592,7 @@ namespace Garvoro
 			{
 				string primaryKey = conn.FindPrimaryKey(tableName);
 
-				string cmdText = "DELETE FROM " + tableName + " WHERE " + primaryKey + "=@PK";
+				string cmdText = "DELETE FROM " + Quote(tableName) + " WHERE " + primaryKey + "=@PK";
 
 				using (SqlCommand command = new SqlCommand())
 				{
@@ -618,7 +619,7 @@ namespace Garvoro
 			string primaryKey = "";
 			using (SqlCommand command = new SqlCommand("", con))
 			{
-				command.CommandText = "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE WHERE TABLE_NAME=@TableName";
+				command.CommandText = "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE WHERE TABLE_NAME=@TableName AND CONSTRAINT_NAME IN (SELECT CONSTRAINT_NAME FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS WHERE TABLE_NAME=@TableName AND CONSTRAINT_TYPE='PRIMARY KEY')";
 				command.Parameters.AddWithValue("TableName", tableName);
 				con.Open();
 				primaryKey = command.ExecuteScalar().ToString();
@@ -687,7 +688,7 @@ namespace Garvoro
 			foreach (string param in body.Split('&'))
 			{
 				string[] pair = param.Split('=');
-				bodyDict.Add(pair[0], pair[1]);
+				bodyDict.Add(HttpUtility.UrlDecode(pair[0]), HttpUtility.UrlDecode(pair[1]));
 			}
 
 			return bodyDict;
@@ -710,6 +711,18 @@ namespace Garvoro
 			}
 
 			return param;
+		}
+
+		// Returns the name quoted as a SQL Server identifier
+		private static string Quote(string name)
+		{
+			return "[" + name.Replace("]", "]]") + "]";
+		}
+
+		// Returns the comma separated names, each trimmed and quoted as a SQL Server identifier, or "*" as it is
+		private static string QuoteNames(string names)
+		{
+			return names == "*" ? names : string.Join(",", names.Split(',').Select(n => Quote(n.Trim())));
 		}
 		#endregion
 	}

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Garvoro.Tests
@@ -72,6 +73,8 @@ namespace Garvoro.Tests
 			JsonElement row = Assert.Single(Rows("GET", "/api/customers/" + Id(second)));
 			Assert.Equal(second.ToString(), row.ToString());
 			Assert.Subset(Rows("GET", "/api/customers/0").Select(Id).ToHashSet(), new HashSet<int> { Id(first), Id(second) });
+			JsonElement order = Assert.Single(Rows("POST", "/api/order", new FormUrlEncodedContent(new Dictionary<string, string> { ["customer_id"] = Id(second).ToString(), ["item"] = "Tea" })));
+			Assert.Equal(order.ToString(), Assert.Single(Rows("GET", "/api/order/" + Id(order))).ToString());
 		}
 
 		[Fact]
@@ -84,6 +87,7 @@ namespace Garvoro.Tests
 			JsonElement[] all = Rows("GET", "/api/customers/0/name");
 			Assert.All(all, r => Assert.Equal("name", Assert.Single(r.EnumerateObject()).Name));
 			Assert.Contains(Text(other, "name"), all.Select(r => Text(r, "name")));
+			Assert.Equal(new[] { "name", "group" }, Assert.Single(Rows("GET", "/api/customers/" + Id(created) + "/name,group")).EnumerateObject().Select(p => p.Name));
 		}
 
 		[Fact]
@@ -91,8 +95,10 @@ namespace Garvoro.Tests
 		{
 			JsonElement fromForm = Create();
 			Assert.Equal("Oslo", Text(fromForm, "city"));
-			JsonElement fromJson = Assert.Single(Rows("POST", "/api/customers", new StringContent("{\"name\":\"Json Name\",\"city\":\"Rome\"}", Encoding.UTF8, "application/json")));
+			Assert.Equal("Ås & Co = 1+1, 100%", Text(Assert.Single(Rows("POST", "/api/customers", Form("Ås & Co = 1+1, 100%"))), "city"));
+			JsonElement fromJson = Assert.Single(Rows("POST", "/api/customers", new StringContent("{\"name\":\"Json Name\",\"city\":\"Rome\",\"group\":\"Gold\"}", Encoding.UTF8, "application/json")));
 			Assert.Equal("Json Name", Text(fromJson, "name"));
+			Assert.Equal("Gold", Text(fromJson, "group"));
 			Assert.True(Id(fromJson) > Id(fromForm));
 			Assert.Equal(fromJson.ToString(), Assert.Single(Rows("GET", "/api/customers/" + Id(fromJson))).ToString());
 		}
@@ -112,8 +118,9 @@ namespace Garvoro.Tests
 			JsonElement row = Assert.Single(Rows("PUT", "/api/customers/" + id, Form("Bergen")));
 			Assert.Equal(id, Id(row));
 			Assert.Equal("Bergen", Text(row, "city"));
-			row = Assert.Single(Rows("PUT", "/api/customers/" + id, new StringContent("{\"city\":\"Cairo\"}", Encoding.UTF8, "application/json")));
+			row = Assert.Single(Rows("PUT", "/api/customers/" + id, new StringContent("{\"city\":\"Cairo\",\"group\":\"Gold\"}", Encoding.UTF8, "application/json")));
 			Assert.Equal("Cairo", Text(row, "city"));
+			Assert.Equal("Gold", Text(row, "group"));
 			Assert.Equal(row.ToString(), Assert.Single(Rows("GET", "/api/customers/" + id)).ToString());
 		}
 
@@ -132,6 +139,7 @@ namespace Garvoro.Tests
 			foreach (string method in new[] { "GET", "POST", "PUT", "DELETE" })
 			{
 				Assert.Equal((HttpStatusCode.Forbidden, "Unauthorized access to the end point."), Send(method, "/api/tbl_secrets/1", Form()));
+				Assert.Equal((HttpStatusCode.Forbidden, "Unauthorized access to the end point."), Send(method, "/api/secrets/1", Form()));
 			}
 		}
 
@@ -149,6 +157,9 @@ namespace Garvoro.Tests
 			Assert.Equal((HttpStatusCode.NotFound, true), Reason("GET", "/api/customers/abc", "Input string was not in a correct format."));
 			Assert.Equal((HttpStatusCode.NotFound, true), Reason("GET", "/api/nope", "no such table: nope"));
 			Assert.Equal((HttpStatusCode.NotFound, true), Reason("GET", "/api/customers/0/nope", "no such column: nope"));
+			string[] tables = Enumerable.Range(0, 40).Select(i => "nope" + Guid.NewGuid().ToString("N")).ToArray();
+			Task<HttpResponseMessage>[] answers = tables.Select(table => client.GetAsync("/api/" + table)).ToArray();
+			Assert.All(tables.Zip(answers), answer => Assert.Contains("no such table: " + answer.First, answer.Second.Result.Content.ReadAsStringAsync().Result));
 		}
 
 		[Fact]

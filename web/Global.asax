@@ -5,6 +5,7 @@
 		Garvoro.AutoAPI.Initialize();
 		Garvoro.AutoAPI.ProtectEndPoints.Add("tbl_secrets");
 		Garvoro.AutoAPI.EndPointAliases.Add("tbl_customers => customers");
+		Garvoro.AutoAPI.EndPointAliases.Add("tbl_secrets => secrets");
 	}
 
 	void Application_BeginRequest(object sender, EventArgs e)

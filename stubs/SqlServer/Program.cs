@@ -189,12 +189,14 @@ namespace SqlServerStandIn
 			}
 		}
 
-		// Rewrites what SQLite lacks: TOP n, @@IDENTITY and INFORMATION_SCHEMA.KEY_COLUMN_USAGE
+		// Rewrites what SQLite lacks: TOP n, @@IDENTITY, and INFORMATION_SCHEMA.KEY_COLUMN_USAGE and TABLE_CONSTRAINTS,
+		// both as one view of the foreign and primary key columns, the foreign keys first
 		private static string Rewrite(string sql)
 		{
 			sql = Regex.Replace(sql, @"^\s*SELECT\s+TOP\s+(\d+)\s+(.*)$", "SELECT $2 LIMIT $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			sql = Regex.Replace(sql, "@@IDENTITY", "last_insert_rowid()", RegexOptions.IgnoreCase);
-			return Regex.Replace(sql, @"INFORMATION_SCHEMA\.KEY_COLUMN_USAGE", "(SELECT m.name COLLATE NOCASE AS TABLE_NAME, p.name AS COLUMN_NAME FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0)", RegexOptions.IgnoreCase);
+			return Regex.Replace(sql, @"INFORMATION_SCHEMA\.(KEY_COLUMN_USAGE|TABLE_CONSTRAINTS)", "(SELECT m.name COLLATE NOCASE AS TABLE_NAME, 'FK_' || m.name || '_' || f.id AS CONSTRAINT_NAME, 'FOREIGN KEY' AS CONSTRAINT_TYPE, f.\"from\" AS COLUMN_NAME FROM sqlite_master m, pragma_foreign_key_list(m.name) f WHERE m.type = 'table'"
+				+ " UNION ALL SELECT m.name, 'PK_' || m.name, 'PRIMARY KEY', p.name FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0)", RegexOptions.IgnoreCase);
 		}
 
 		// Reads the TYPE_INFO and value of one RPC parameter, for the types that AddWithValue sends
