@@ -47,7 +47,7 @@ namespace Garvoro
 		public static void StartAPI()
 		{
 			context = HttpContext.Current;
-			string abspath = context.Request.Url.AbsolutePath.ToString();
+			string abspath = context.Request.Url.AbsolutePath;
 
 			if (!abspath.StartsWith("/api") || abspath.EndsWith("/api") || abspath.EndsWith("/api/"))
 			{
