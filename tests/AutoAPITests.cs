@@ -1,4 +1,4 @@
-// The jobs of AutoAPI, sent over HTTP to the running program (nginx, FastCGI, Global.asax, AutoAPI, SqlClient, the stand-in) that run.sh starts.
+// The end points of AutoAPI, tried over HTTP to the running program (nginx, FastCGI, Global.asax, AutoAPI, SqlClient, the stand-in) that run.sh starts.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Garvoro.Tests
 {
-	public class JobTests
+	public class AutoAPITests
 	{
 		private static readonly HttpClient client = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip }) { BaseAddress = new Uri("http://127.0.0.1:8080") };
 
